@@ -487,7 +487,7 @@ public class ExcelProvider : IFileFormatProvider
 
         for (int s = 0; s < hssfWorkbook.NumCellStyles; s++)
         {
-            ICellStyle? hssfStyle = hssfWorkbook.GetCellStyleAt(s);
+            ICellStyle? hssfStyle = hssfWorkbook.GetCellStyleAt((short)s);
             if (hssfStyle == null) continue;
 
             // --- FONT ---

@@ -92,7 +92,7 @@ namespace FenlaVik.UI.ViewModels
 
                 // Only the Access provider receives the mode. The Excel provider is built without
                 // one.
-                var mode = MigrateToSqlServer ? MigrationMode.ToSqlServerMdf : MigrationMode.ToSqliteDb;
+                var mode = MigrateToSqlServer ? MigrationMode.MigrateToSqlServer : MigrationMode.FixForAccess;
 
                 var excel = new ExcelProvider { Passwords = Passwords };
                 var access = new AccessProvider { Mode = mode, Passwords = Passwords };
