@@ -151,9 +151,12 @@ public class TableRelinker
 
         // Fallback: Generate a script for manual relink in Access
         result.Success = false;
-        // The same message is used even when the lengths match but nothing was found or an error
-        // occurred.
-        result.Method = "Script generated (paths are different lengths — binary replacement not safe)";
+        // The message gives the reason the binary replacement was not made.
+        result.Method = oldBackendPath.Length != newBackendPath.Length
+            ? "Script generated (paths are different lengths — binary replacement not safe)"
+            : result.Error != null
+                ? $"Script generated (binary replacement failed: {result.Error})"
+                : "Script generated (old backend path not found in the file)";
         result.ScriptPath = Path.Combine(Path.GetDirectoryName(accessFilePath) ?? "",
             Path.GetFileNameWithoutExtension(accessFilePath) + "-relink.ps1");
         var script = GenerateRelinkScript(accessFilePath, newBackendPath);
