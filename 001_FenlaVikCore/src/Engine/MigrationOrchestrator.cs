@@ -64,14 +64,13 @@ public class MigrationOrchestrator
 
             OnProgress?.Invoke($"Processing: {Path.GetFileName(filePath)}");
 
-            // Converted output goes into the source file's own folder rather than outputDirectory;
-            // for zip input that is inside the temp folder removed at the end.
-            var fileDir = Path.GetDirectoryName(filePath)!;
             // The backup is made before conversion, so the original survives even if it is deleted
             // below.
             _packageManager.PreserveOriginal(filePath);
 
-            var result = _engine.ProcessFile(filePath, fileDir);
+            // Converted output goes into outputDirectory, so it outlives the temp folder of zip
+            // input.
+            var result = _engine.ProcessFile(filePath, outputDirectory);
 
             // Remove the original once a separate converted file exists
             if (result.ConversionResult.Success && result.ConversionResult.OutputPath != null)
