@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Text;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
@@ -5,6 +6,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using FenlaVik.Core.AutoFix;
 using FenlaVik.Core.Models;
 using NPOI.HSSF.UserModel;
+using NPOI.POIFS.FileSystem;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
 
@@ -400,7 +402,7 @@ public class ExcelProvider : IFileFormatProvider
 
                             case NPOI.SS.UserModel.CellType.Boolean:
                                 outputCell.DataType = DocumentFormat.OpenXml.Spreadsheet.CellValues.Boolean;
-                                outputCell.CellValue = new DocumentFormat.OpenXml.Spreadsheet.CellValue(hssfCell.BooleanCellValue);
+                                outputCell.CellValue = new DocumentFormat.OpenXml.Spreadsheet.CellValue(hssfCell.BooleanCellValue ? "1" : "0");
                                 break;
 
                             // Formula cells carry only the formula text and no cached value, so
@@ -420,13 +422,14 @@ public class ExcelProvider : IFileFormatProvider
                     }
                 }
 
-                TransferMergedRegions(hssfSheet, worksheetPart);
+                // These append after sheetData, so they run in the worksheet schema's order:
+                // autoFilter, mergeCells, dataValidations, hyperlinks.
                 TransferAutoFilter(hssfSheet, worksheetPart);
+                TransferMergedRegions(hssfSheet, worksheetPart);
                 TransferDataValidations(hssfSheet, worksheetPart);
                 TransferComments(hssfSheet, worksheetPart);
                 TransferHyperlinks(hssfSheet, worksheetPart);
                 // Frozen panes are handled last because they insert at the front of the worksheet.
-                // The other transfers only append after sheetData.
                 TransferFrozenPanes(hssfSheet, worksheetPart);
             }
 
@@ -1186,9 +1189,115 @@ public class ExcelProvider : IFileFormatProvider
         }
     }
 
+    /// <summary>
+    /// Reads each module's source from the workbook's VBA project (MS-OVBA): the dir stream names
+    /// the modules, their streams and where the compressed source starts in each. A workbook with
+    /// no VBA storage gives no modules.
+    /// </summary>
     internal static List<(string name, string code)> ExtractVbaModules(HSSFWorkbook workbook)
     {
-        return new List<(string name, string code)>();
+        var modules = new List<(string name, string code)>();
+        var root = workbook.RootDirectory;
+        if (!root.HasEntry("_VBA_PROJECT_CUR")) return modules;
+        var project = (DirectoryEntry)root.GetEntry("_VBA_PROJECT_CUR");
+        if (!project.HasEntry("VBA")) return modules;
+        var vba = (DirectoryEntry)project.GetEntry("VBA");
+
+        var dir = DecompressVba(ReadVbaStream(vba, "dir"), 0);
+        var encoding = Encoding.Latin1;
+        string? moduleName = null, streamName = null;
+
+        // Records are a 2-byte id, a 4-byte size and the data.
+        for (int pos = 0; pos + 6 <= dir.Length;)
+        {
+            int id = BinaryPrimitives.ReadUInt16LittleEndian(dir.AsSpan(pos));
+            // PROJECTVERSION's size field says 4, but its data is 6 bytes long.
+            int size = id == 0x0009 ? 6 : BinaryPrimitives.ReadInt32LittleEndian(dir.AsSpan(pos + 2));
+            pos += 6;
+            switch (id)
+            {
+                case 0x0003: // PROJECTCODEPAGE; Latin1 stays where .NET lacks the code page
+                    try { encoding = Encoding.GetEncoding(BinaryPrimitives.ReadUInt16LittleEndian(dir.AsSpan(pos))); }
+                    catch (NotSupportedException) { }
+                    break;
+                case 0x0019: // MODULENAME
+                    moduleName = encoding.GetString(dir, pos, size);
+                    break;
+                case 0x001A: // MODULESTREAMNAME
+                    streamName = encoding.GetString(dir, pos, size);
+                    break;
+                case 0x0031: // MODULEOFFSET, the last of a module's records that is needed
+                    if (moduleName != null && streamName != null)
+                    {
+                        var offset = BinaryPrimitives.ReadInt32LittleEndian(dir.AsSpan(pos));
+                        modules.Add((moduleName, encoding.GetString(DecompressVba(ReadVbaStream(vba, streamName), offset))));
+                    }
+                    break;
+            }
+            pos += size;
+        }
+
+        return modules;
+    }
+
+    private static byte[] ReadVbaStream(DirectoryEntry vba, string name)
+    {
+        var entry = (DocumentEntry)vba.GetEntry(name);
+        var bytes = new byte[entry.Size];
+        using var stream = new DocumentInputStream(entry);
+        stream.ReadFully(bytes);
+        return bytes;
+    }
+
+    /// <summary>
+    /// Decompresses the MS-OVBA compressed container (section 2.4.1) that starts at offset: a
+    /// signature byte, then chunks of up to 4096 bytes, each raw or a run of flag bytes whose bits
+    /// tell a literal byte from a copy token.
+    /// </summary>
+    private static byte[] DecompressVba(byte[] data, int offset)
+    {
+        var output = new List<byte>();
+        int pos = offset + 1;
+        while (pos + 2 <= data.Length)
+        {
+            int header = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(pos));
+            int chunkEnd = Math.Min(pos + (header & 0x0FFF) + 3, data.Length);
+            int chunkStart = output.Count;
+            pos += 2;
+
+            if ((header & 0x8000) == 0)
+            {
+                output.AddRange(data[pos..chunkEnd]);
+                pos = chunkEnd;
+                continue;
+            }
+
+            while (pos < chunkEnd)
+            {
+                int flags = data[pos++];
+                for (int bit = 0; bit < 8 && pos < chunkEnd; bit++)
+                {
+                    if ((flags & (1 << bit)) == 0)
+                    {
+                        output.Add(data[pos++]);
+                        continue;
+                    }
+
+                    // A copy token splits into offset and length bits by how far the chunk has
+                    // got: the more output, the more offset bits, never fewer than 4.
+                    int token = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(pos));
+                    pos += 2;
+                    int bitCount = 4;
+                    while ((1 << bitCount) < output.Count - chunkStart) bitCount++;
+                    int length = (token & (0xFFFF >> bitCount)) + 3;
+                    int copyFrom = output.Count - ((token >> (16 - bitCount)) + 1);
+                    for (int i = 0; i < length; i++)
+                        output.Add(output[copyFrom + i]);
+                }
+            }
+        }
+
+        return output.ToArray();
     }
 
     // =====================
