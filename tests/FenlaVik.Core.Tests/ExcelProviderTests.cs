@@ -1,0 +1,111 @@
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using DocumentFormat.OpenXml.Validation;
+using FenlaVik.Core.Models;
+using FenlaVik.Core.Providers;
+using NPOI.HSSF.UserModel;
+using NPOI.HSSF.Util;
+using NPOI.SS.UserModel;
+using NPOI.SS.Util;
+
+namespace FenlaVik.Core.Tests;
+
+public class ExcelProviderTests
+{
+    [Fact]
+    public void Scan_of_an_xls_with_a_vba_project_reports_controls_under_the_module_name()
+    {
+        using var dir = new TempDir();
+        var xls = dir.CopyTestData("vba-module.xls");
+
+        var issues = new ExcelProvider().Scan(xls).Issues;
+
+        Assert.Contains(issues, i => i.Component == "Format" && i.Severity == IssueSeverity.Warning);
+        var controls = issues.Where(i => i.Component == "ActiveX Controls").ToList();
+        Assert.Equal(2, controls.Count);
+        Assert.All(controls, i => Assert.StartsWith("Module 'Module1'", i.Description));
+        Assert.Contains(controls, i => i.Description.Contains("MSComctlLib.TreeView") && i.Severity == IssueSeverity.Critical);
+        Assert.Contains(controls, i => i.Description.Contains("MSComctlLib.TabStrip") && i.AutoFixable);
+    }
+
+    [Fact]
+    public void AutoFix_of_an_xls_with_a_vba_project_lists_the_fix_under_the_module()
+    {
+        using var dir = new TempDir();
+        var xls = dir.CopyTestData("vba-module.xls");
+
+        var result = new ExcelProvider().AutoFix(xls, dir.File("out"));
+
+        Assert.True(result.Success);
+        Assert.Equal(dir.File("out/vba-module-autofix-report.md"), result.OutputPath);
+        Assert.Equal("1 fixes applied — see auto-fix report", result.ErrorMessage);
+        var report = File.ReadAllText(result.OutputPath!);
+        Assert.Contains("## Module: Module1\n- Replaced TabStrip with MSForms.MultiPage: `MSComctlLib.TabStrip` -> `MSForms.MultiPage`", report.ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
+    public void Convert_writes_a_valid_xlsx_that_keeps_the_workbook()
+    {
+        using var dir = new TempDir();
+        var xls = dir.File("book.xls");
+        var wb = new HSSFWorkbook();
+        var sheet = wb.CreateSheet("Data");
+        var header = sheet.CreateRow(0);
+        header.CreateCell(0).SetCellValue("Name");
+        header.CreateCell(1).SetCellValue("Weight");
+        var row = sheet.CreateRow(1);
+        row.CreateCell(0).SetCellValue("Apple");
+        row.CreateCell(1).SetCellValue(1.5);
+        row.CreateCell(2).SetCellValue(true);
+        row.CreateCell(3).SetCellValue(false);
+        row.CreateCell(4).SetCellFormula("B2*2");
+        var style = wb.CreateCellStyle();
+        var font = wb.CreateFont();
+        font.IsBold = true;
+        style.SetFont(font);
+        style.FillForegroundColor = HSSFColor.Yellow.Index;
+        style.FillPattern = FillPattern.SolidForeground;
+        style.DataFormat = wb.CreateDataFormat().GetFormat("0.000 \"kg\"");
+        row.GetCell(1).CellStyle = style;
+        sheet.SetColumnWidth(0, 20 * 256);
+        sheet.AddMergedRegion(new CellRangeAddress(3, 3, 0, 2));
+        sheet.SetAutoFilter(new CellRangeAddress(0, 1, 0, 1));
+        sheet.CreateFreezePane(0, 1);
+        var comment = sheet.CreateDrawingPatriarch().CreateCellComment(new HSSFClientAnchor(0, 0, 0, 0, 2, 0, 4, 3));
+        comment.String = new HSSFRichTextString("checked");
+        comment.Author = "Ann";
+        row.GetCell(0).CellComment = comment;
+        header.GetCell(0).Hyperlink = new HSSFHyperlink(HyperlinkType.Url) { Address = "https://example.com/" };
+        var validations = sheet.GetDataValidationHelper();
+        sheet.AddValidationData(validations.CreateValidation(
+            validations.CreateExplicitListConstraint(new[] { "kg", "lb" }), new CellRangeAddressList(1, 5, 5, 5)));
+        wb.CreateSheet("Hidden").CreateRow(0).CreateCell(0).SetCellValue("x");
+        wb.SetSheetHidden(1, SheetState.Hidden);
+        using (var fs = File.Create(xls)) wb.Write(fs);
+
+        var result = new ExcelProvider().Convert(xls, dir.File("out"));
+
+        Assert.True(result.Success, result.ErrorMessage);
+        using var doc = SpreadsheetDocument.Open(result.OutputPath!, false);
+        Assert.Empty(new OpenXmlValidator().Validate(doc));
+        var sheets = doc.WorkbookPart!.Workbook.Sheets!.Elements<Sheet>().ToList();
+        Assert.Equal(new[] { "Data", "Hidden" }, sheets.Select(s => s.Name!.Value));
+        Assert.Equal(SheetStateValues.Hidden, sheets[1].State!.Value);
+        var part = (WorksheetPart)doc.WorkbookPart.GetPartById(sheets[0].Id!);
+        var cells = part.Worksheet.Descendants<Cell>().ToDictionary(c => c.CellReference!.Value!);
+        Assert.Equal("Apple", cells["A2"].CellValue!.Text);
+        Assert.Equal("1.5", cells["B2"].CellValue!.Text);
+        Assert.Equal(CellValues.Boolean, cells["C2"].DataType!.Value);
+        Assert.Equal(new[] { "1", "0" }, new[] { cells["C2"].CellValue!.Text, cells["D2"].CellValue!.Text });
+        Assert.Equal("B2*2", cells["E2"].CellFormula!.Text);
+        var format = (CellFormat)doc.WorkbookPart.WorkbookStylesPart!.Stylesheet.CellFormats!.ElementAt((int)cells["B2"].StyleIndex!.Value);
+        Assert.True(format.ApplyFill!.Value && format.ApplyFont!.Value && format.NumberFormatId!.Value >= 164);
+        Assert.Equal("A4:C4", part.Worksheet.Descendants<MergeCell>().Single().Reference!.Value);
+        Assert.Equal("A1:B2", part.Worksheet.Descendants<AutoFilter>().Single().Reference!.Value);
+        Assert.Equal("A2", part.Worksheet.Descendants<Pane>().Single().TopLeftCell!.Value);
+        Assert.Equal(20, part.Worksheet.Descendants<Column>().Single(c => c.Min!.Value == 1).Width!.Value);
+        Assert.Equal("checked", part.WorksheetCommentsPart!.Comments.Descendants<Comment>().Single().InnerText);
+        Assert.Equal("https://example.com/", part.HyperlinkRelationships.Single().Uri.ToString());
+        Assert.Equal(DataValidationValues.List, part.Worksheet.Descendants<DataValidation>().Single().Type!.Value);
+    }
+}
