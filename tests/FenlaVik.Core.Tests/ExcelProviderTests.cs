@@ -109,3 +109,94 @@ public class ExcelProviderTests
         Assert.Equal(DataValidationValues.List, part.Worksheet.Descendants<DataValidation>().Single().Type!.Value);
     }
 }
+
+public class ExcelProviderScanTests
+{
+    [Fact]
+    public void Scan_of_an_xls_flags_many_sheets_and_names_that_refer_to_another_workbook()
+    {
+        using var dir = new TempDir();
+        var path = dir.WriteXls("big.xls", sheets: 21);
+        var workbook = new HSSFWorkbook(File.OpenRead(path));
+        var other = new HSSFWorkbook();
+        other.CreateSheet("Sheet1");
+        workbook.LinkExternalWorkbook("Other.xls", other);
+        var name = workbook.CreateName();
+        name.NameName = "Rates";
+        name.RefersToFormula = "[Other.xls]Sheet1!$A$1";
+        using (var fs = File.Create(path)) workbook.Write(fs);
+
+        var issues = new ExcelProvider().Scan(path).Issues;
+
+        Assert.Contains(issues, i => i.Component == "References" && i.Description.Contains("'Rates'"));
+        Assert.Contains(issues, i => i.Component == "Structure" && i.Description == "Complex workbook with 21 sheets");
+    }
+
+    [Fact]
+    public void Scan_and_AutoFix_of_an_xlsm_read_the_vba_project()
+    {
+        using var dir = new TempDir();
+        var xlsm = dir.WriteZip("macros.xlsm", ("xl/vbaProject.bin", "\0\u0001Set tv = CreateObject(\"MSComctlLib.TreeView\")\0Set ts = New MSComctlLib.TabStrip\0"));
+        var provider = new ExcelProvider();
+
+        var issues = provider.Scan(xlsm).Issues;
+
+        Assert.Contains(issues, i => i.Component == "Format" && i.Description.StartsWith("Macro-enabled .xlsm"));
+        Assert.Contains(issues, i => i.Description.StartsWith("Module 'VBA Project': Uses TreeView"));
+
+        var result = provider.AutoFix(xlsm, dir.File("out"));
+
+        Assert.True(result.Success);
+        Assert.Equal("1 fixes applied — see auto-fix report", result.ErrorMessage);
+        Assert.Contains("## Module: VBA Project", File.ReadAllText(dir.File("out/macros-autofix-report.md")));
+    }
+
+    [Fact]
+    public void AutoFix_of_an_xlsx_without_vba_has_nothing_to_do()
+    {
+        using var dir = new TempDir();
+        var xlsx = dir.WriteZip("plain.xlsx", ("xl/workbook.xml", "<workbook/>"));
+
+        var result = new ExcelProvider().AutoFix(xlsx, dir.File("out"));
+
+        Assert.True(result.Success);
+        Assert.Equal("No VBA modules found — nothing to auto-fix", result.ErrorMessage);
+        Assert.Equal(xlsx, result.OutputPath);
+    }
+
+    [Fact]
+    public void Scan_of_a_file_that_is_not_a_workbook_reports_it_as_possibly_corrupted()
+    {
+        using var dir = new TempDir();
+        var path = dir.File("broken.xls");
+        File.WriteAllText(path, "not a workbook");
+
+        var issue = Assert.Single(new ExcelProvider().Scan(path).Issues);
+
+        Assert.Equal(IssueSeverity.Critical, issue.Severity);
+        Assert.StartsWith("Failed to scan file: ", issue.Description);
+        Assert.Equal("File may be corrupted. Try opening manually first.", issue.Suggestion);
+    }
+
+    [Fact]
+    public void A_protected_xls_needs_its_password_from_the_store()
+    {
+        using var dir = new TempDir();
+        var xls = dir.CopyTestData("protected.xls");
+
+        var locked = Assert.Single(new ExcelProvider().Scan(xls).Issues);
+        Assert.Equal(IssueSeverity.Critical, locked.Severity);
+        Assert.StartsWith("File is password-protected.", locked.Suggestion);
+
+        var passwords = new FilePasswordStore();
+        passwords.SetPassword("protected.xls", "pw123");
+        var provider = new ExcelProvider { Passwords = passwords };
+
+        Assert.DoesNotContain(provider.Scan(xls).Issues, i => i.Severity == IssueSeverity.Critical);
+        var result = provider.Convert(xls, dir.File("out"));
+        Assert.True(result.Success, result.ErrorMessage);
+        using var doc = SpreadsheetDocument.Open(result.OutputPath!, false);
+        var cells = doc.WorkbookPart!.WorksheetParts.Single().Worksheet.Descendants<Cell>().ToList();
+        Assert.Equal(new[] { "secret", "42" }, cells.Select(c => c.CellValue!.Text));
+    }
+}

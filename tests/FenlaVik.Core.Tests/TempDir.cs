@@ -20,6 +20,35 @@ public sealed class TempDir : IDisposable
         return dest;
     }
 
+    /// <summary>
+    /// Writes an .xls with the given number of sheets, each holding "hello" in A1.
+    /// </summary>
+    public string WriteXls(string name, int sheets = 1)
+    {
+        var workbook = new NPOI.HSSF.UserModel.HSSFWorkbook();
+        for (int i = 0; i < sheets; i++)
+            workbook.CreateSheet("Sheet" + (i + 1)).CreateRow(0).CreateCell(0).SetCellValue("hello");
+        var path = File(name);
+        using var fs = System.IO.File.Create(path);
+        workbook.Write(fs);
+        return path;
+    }
+
+    /// <summary>
+    /// Writes a zip holding the given entries, as text.
+    /// </summary>
+    public string WriteZip(string name, params (string entry, string text)[] entries)
+    {
+        var path = File(name);
+        using var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create);
+        foreach (var (entry, text) in entries)
+        {
+            using var writer = new StreamWriter(zip.CreateEntry(entry).Open());
+            writer.Write(text);
+        }
+        return path;
+    }
+
     public void Dispose()
     {
         try { Directory.Delete(Path, true); } catch { }
