@@ -54,3 +54,11 @@ public sealed class TempDir : IDisposable
         try { Directory.Delete(Path, true); } catch { }
     }
 }
+
+/// <summary>
+/// Where the stand-ins in stubs/ listen: run-tests.sh starts them and sets FENLAVIK_STUB_URL.
+/// </summary>
+public static class Stubs
+{
+    public static string Url => Environment.GetEnvironmentVariable("FENLAVIK_STUB_URL") ?? "http://127.0.0.1:5199";
+}
