@@ -8,7 +8,7 @@ port="${FENLAVIK_STUB_PORT:-5199}"
 dotnet build FenlaVik.sln
 
 reviews=$(mktemp -d)
-dotnet stubs/bin/Debug/net10.0/FenlaVik.Stubs.dll --urls "http://127.0.0.1:$port" --Reviews:Path="$reviews/reviews.jsonl" &
+dotnet stubs/bin/Debug/net10.0/FenlaVik.Stubs.dll --urls "http://127.0.0.1:$port" --Reviews:Path="$reviews/reviews.jsonl" --Logging:LogLevel:Default=Warning &
 stubs=$!
 trap 'kill $stubs 2>/dev/null || true; rm -rf "$reviews"' EXIT
 for _ in $(seq 100); do
