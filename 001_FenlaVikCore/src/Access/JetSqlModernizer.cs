@@ -1,7 +1,8 @@
 namespace FenlaVik.Core.Access;
 
 /// <summary>
-/// Rewrites Jet SQL for SQL Server; held by SqlServerMigrationWizard, which calls nothing on it yet.
+/// Held by SqlServerMigrationWizard for rewriting Jet SQL for SQL Server; it has no members yet, and
+/// nothing calls it.
 /// </summary>
 public class JetSqlModernizer
 {
