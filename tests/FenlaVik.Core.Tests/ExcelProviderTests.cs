@@ -76,9 +76,13 @@ public class ExcelProviderTests
         comment.Author = "Ann";
         row.GetCell(0).CellComment = comment;
         header.GetCell(0).Hyperlink = new HSSFHyperlink(HyperlinkType.Url) { Address = "https://example.com/" };
+        header.GetCell(1).Hyperlink = new HSSFHyperlink(HyperlinkType.Document) { Address = "'Hidden'!A1" };
+        row.GetCell(2).Hyperlink = new HSSFHyperlink(HyperlinkType.File) { Address = "other.xls" };
         var validations = sheet.GetDataValidationHelper();
         sheet.AddValidationData(validations.CreateValidation(
             validations.CreateExplicitListConstraint(new[] { "kg", "lb" }), new CellRangeAddressList(1, 5, 5, 5)));
+        sheet.AddValidationData(validations.CreateValidation(
+            validations.CreateintConstraint(OperatorType.GREATER_THAN, "10", null), new CellRangeAddressList(1, 5, 6, 6)));
         wb.CreateSheet("Hidden").CreateRow(0).CreateCell(0).SetCellValue("x");
         wb.SetSheetHidden(1, SheetState.Hidden);
         using (var fs = File.Create(xls)) wb.Write(fs);
@@ -105,8 +109,11 @@ public class ExcelProviderTests
         Assert.Equal("A2", part.Worksheet.Descendants<Pane>().Single().TopLeftCell!.Value);
         Assert.Equal(20, part.Worksheet.Descendants<Column>().Single(c => c.Min!.Value == 1).Width!.Value);
         Assert.Equal("checked", part.WorksheetCommentsPart!.Comments.Descendants<Comment>().Single().InnerText);
-        Assert.Equal("https://example.com/", part.HyperlinkRelationships.Single().Uri.ToString());
-        Assert.Equal(DataValidationValues.List, part.Worksheet.Descendants<DataValidation>().Single().Type!.Value);
+        Assert.Equal(new[] { "https://example.com/", "other.xls" }, part.HyperlinkRelationships.Select(r => r.Uri.ToString()));
+        Assert.Equal("'Hidden'!A1", part.Worksheet.Descendants<Hyperlink>().Single(h => h.Reference == "B1").Location!.Value);
+        var validationsOut = part.Worksheet.Descendants<DataValidation>().ToList();
+        Assert.Equal(new[] { DataValidationValues.List, DataValidationValues.Whole }, validationsOut.Select(v => v.Type!.Value));
+        Assert.Equal(DataValidationOperatorValues.GreaterThan, validationsOut[1].Operator!.Value);
     }
 }
 

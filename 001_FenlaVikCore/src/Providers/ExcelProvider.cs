@@ -703,8 +703,8 @@ public class ExcelProvider : IFileFormatProvider
     private static PatternValues MapFillPattern(FillPattern pattern) => pattern switch
     {
         FillPattern.SolidForeground => PatternValues.Solid,
-        FillPattern.FineDots => PatternValues.DarkGray,
-        FillPattern.AltBars => PatternValues.MediumGray,
+        FillPattern.FineDots => PatternValues.MediumGray,
+        FillPattern.AltBars => PatternValues.DarkGray,
         FillPattern.SparseDots => PatternValues.LightGray,
         FillPattern.ThickHorizontalBands => PatternValues.DarkHorizontal,
         FillPattern.ThickVerticalBands => PatternValues.DarkVertical,
@@ -718,6 +718,8 @@ public class ExcelProvider : IFileFormatProvider
         FillPattern.ThinForwardDiagonals => PatternValues.LightUp,
         FillPattern.Squares => PatternValues.LightGrid,
         FillPattern.Diamonds => PatternValues.LightTrellis,
+        FillPattern.LessDots => PatternValues.Gray125,
+        FillPattern.LeastDots => PatternValues.Gray0625,
         _ => PatternValues.Solid
     };
 
@@ -839,6 +841,18 @@ public class ExcelProvider : IFileFormatProvider
                         ValidationType.TEXT_LENGTH => DataValidationValues.TextLength,
                         _ => DataValidationValues.None
                     };
+                    // Between is the OOXML default, so only the other comparisons are written.
+                    ooxmlDv.Operator = constraint.Operator switch
+                    {
+                        OperatorType.NOT_BETWEEN => DataValidationOperatorValues.NotBetween,
+                        OperatorType.EQUAL => DataValidationOperatorValues.Equal,
+                        OperatorType.NOT_EQUAL => DataValidationOperatorValues.NotEqual,
+                        OperatorType.GREATER_THAN => DataValidationOperatorValues.GreaterThan,
+                        OperatorType.LESS_THAN => DataValidationOperatorValues.LessThan,
+                        OperatorType.GREATER_OR_EQUAL => DataValidationOperatorValues.GreaterThanOrEqual,
+                        OperatorType.LESS_OR_EQUAL => DataValidationOperatorValues.LessThanOrEqual,
+                        _ => null
+                    };
 
                     if (constraint.ExplicitListValues != null)
                     {
@@ -938,7 +952,7 @@ public class ExcelProvider : IFileFormatProvider
     {
         try
         {
-            var hyperlinkEntries = new List<(string cellRef, string url)>();
+            var hyperlinkEntries = new List<(string cellRef, string url, bool inWorkbook)>();
 
             for (int row = hssfSheet.FirstRowNum; row <= hssfSheet.LastRowNum; row++)
             {
@@ -954,7 +968,9 @@ public class ExcelProvider : IFileFormatProvider
                     string url = cell.Hyperlink.Address;
                     if (!string.IsNullOrEmpty(url))
                     {
-                        hyperlinkEntries.Add((cellRef, url));
+                        // A link to a place in this workbook, such as "Sheet2!A1", holds only a text
+                        // mark, which NPOI gives back as its address.
+                        hyperlinkEntries.Add((cellRef, url, url == (cell.Hyperlink as HSSFHyperlink)?.TextMark));
                     }
                 }
             }
@@ -962,11 +978,19 @@ public class ExcelProvider : IFileFormatProvider
             if (hyperlinkEntries.Count == 0) return;
 
             var hyperlinks = new Hyperlinks();
-            foreach (var (cellRef, url) in hyperlinkEntries)
+            foreach (var (cellRef, url, inWorkbook) in hyperlinkEntries)
             {
-                // Hyperlink targets are stored as external relationships, and the hyperlink
-                // element refers to them by relationship id.
-                var relationship = worksheetPart.AddHyperlinkRelationship(new Uri(url, UriKind.Absolute), true);
+                // A link to a place in this workbook is written as the hyperlink's location and
+                // needs no relationship.
+                if (inWorkbook)
+                {
+                    hyperlinks.Append(new Hyperlink { Reference = cellRef, Location = url });
+                    continue;
+                }
+
+                // Other hyperlink targets, absolute or relative, are stored as external
+                // relationships, and the hyperlink element refers to them by relationship id.
+                var relationship = worksheetPart.AddHyperlinkRelationship(new Uri(url, UriKind.RelativeOrAbsolute), true);
                 hyperlinks.Append(new Hyperlink
                 {
                     Reference = cellRef,
