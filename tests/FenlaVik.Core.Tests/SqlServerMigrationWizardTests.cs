@@ -44,7 +44,7 @@ public class SqlServerMigrationWizardTests
 
         var steps = new[]
         {
-            "CREATE DATABASE [Shop];", "USE [Shop];", "CREATE TABLE [Customers]", "[Id] INT IDENTITY(1,1) NULL",
+            "CREATE DATABASE [Shop];", "USE [Shop];", "CREATE TABLE [Customers]", "[Id] INT IDENTITY(1,1) NOT NULL",
             "PRIMARY KEY ([Id])", "CREATE TABLE [Orders]", "[Total] MONEY NULL", "-- Step 3: Data migration",
             "-- INSERT INTO [Customers]", "-- INSERT INTO [Orders]", "-- Step 4: Post-migration tasks"
         };

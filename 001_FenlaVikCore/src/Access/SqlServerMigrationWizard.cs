@@ -91,8 +91,9 @@ public class SqlServerMigrationWizard
             // the script as written.
             var sqlType = MapDataType(col.AccessType);
             // Columns that are not required get an explicit NULL rather than relying on the server
-            // default.
-            var nullable = col.Required ? " NOT NULL" : " NULL";
+            // default. An identity column is always NOT NULL, because SQL Server rejects a nullable
+            // one.
+            var nullable = col.Required || sqlType.Contains("IDENTITY") ? " NOT NULL" : " NULL";
             // Null and empty defaults both omit the DEFAULT clause entirely.
             var defaultVal = !string.IsNullOrEmpty(col.DefaultValue) ? $" DEFAULT {MapDefaultValue(col.DefaultValue)}" : "";
             // No comma after the last column, because T-SQL rejects a trailing comma before the

@@ -13,35 +13,27 @@ public class TableRelinker
     /// </summary>
     public List<string> FindLinkedBackendPaths(string accessFilePath)
     {
-        try
-        {
-            var bytes = File.ReadAllBytes(accessFilePath);
-            // ASCII decoding keeps one char per byte, so string offsets match file offsets;
-            // non-ASCII bytes become '?'.
-            var text = Encoding.ASCII.GetString(bytes);
+        var bytes = File.ReadAllBytes(accessFilePath);
+        // ASCII decoding keeps one char per byte, so string offsets match file offsets;
+        // non-ASCII bytes become '?'.
+        var text = Encoding.ASCII.GetString(bytes);
 
-            // Access stores linked table connection strings as ;DATABASE=path
-            var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (Match match in DatabasePathPattern.Matches(text))
-            {
-                // Trailing NULs and spaces are stripped before the control-character cut.
-                var path = match.Groups[1].Value.Trim().TrimEnd('\0', ' ');
-                // Stop at control characters
-                var ctrlIdx = path.IndexOfAny(Enumerable.Range(0, 32).Select(i => (char)i).ToArray());
-                // The match can run into binary data, so the path ends at the first control
-                // character.
-                if (ctrlIdx >= 0) path = path[..ctrlIdx];
-                if (!string.IsNullOrEmpty(path))
-                    paths.Add(path);
-            }
-
-            return paths.ToList();
-        }
-        catch
+        // Access stores linked table connection strings as ;DATABASE=path
+        var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (Match match in DatabasePathPattern.Matches(text))
         {
-            // Any read failure gives an empty list, the same result as a file with no links.
-            return new List<string>();
+            // Trailing NULs and spaces are stripped before the control-character cut.
+            var path = match.Groups[1].Value.Trim().TrimEnd('\0', ' ');
+            // Stop at control characters
+            var ctrlIdx = path.IndexOfAny(Enumerable.Range(0, 32).Select(i => (char)i).ToArray());
+            // The match can run into binary data, so the path ends at the first control
+            // character.
+            if (ctrlIdx >= 0) path = path[..ctrlIdx];
+            if (!string.IsNullOrEmpty(path))
+                paths.Add(path);
         }
+
+        return paths.ToList();
     }
 
     /// <summary>
@@ -71,11 +63,13 @@ public class TableRelinker
         sb.AppendLine();
         sb.AppendLine("$count = 0");
         sb.AppendLine("foreach ($tdf in $accApp.CurrentDb().TableDefs) {");
-        // Only tables whose Connect string names a file are touched; local tables have an empty
-        // Connect.
-        sb.AppendLine("    if ($tdf.Connect -ne '' -and $tdf.Connect -like '*DATABASE=*') {");
+        // Only tables linked to an Access file are touched: their Connect string starts with ";" or
+        // "MS Access;". Local tables have an empty Connect, and ODBC and other linked sources start
+        // with their own type.
+        sb.AppendLine("    if ($tdf.Connect -like '*DATABASE=*' -and ($tdf.Connect -split ';')[0] -in '', 'MS Access') {");
         sb.AppendLine("        $oldConnect = $tdf.Connect");
-        sb.AppendLine("        $tdf.Connect = \";DATABASE=$newBackend\"");
+        // Only the DATABASE= part is replaced, so other options such as PWD= are kept.
+        sb.AppendLine("        $tdf.Connect = ($oldConnect -split ';' | ForEach-Object { if ($_ -like 'DATABASE=*') { \"DATABASE=$newBackend\" } else { $_ } }) -join ';'");
         // The new Connect string takes effect only after RefreshLink.
         sb.AppendLine("        $tdf.RefreshLink()");
         sb.AppendLine("        $count++");
