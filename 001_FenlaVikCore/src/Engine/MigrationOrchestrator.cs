@@ -42,6 +42,7 @@ public class MigrationOrchestrator
 
         var results = new List<FileResult>();
         var reportsDir = Path.Combine(outputDirectory, "reports");
+        var reportNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         int successCount = 0;
 
         foreach (var filePath in legacyFiles)
@@ -105,9 +106,11 @@ public class MigrationOrchestrator
             results.Add(result);
 
             var fileReport = _reportGenerator.GenerateFileReport(result);
-            // Reports are named by file name alone, so same-named files in different folders
-            // overwrite each other's report.
+            // Reports are named by file name alone, so a name already used in this run gets a
+            // number, such as "book-2-report.md", instead of overwriting the earlier report.
             var reportName = Path.GetFileNameWithoutExtension(filePath) + "-report.md";
+            for (int n = 2; !reportNames.Add(reportName); n++)
+                reportName = $"{Path.GetFileNameWithoutExtension(filePath)}-{n}-report.md";
             _reportGenerator.SaveReport(fileReport, Path.Combine(reportsDir, reportName));
         }
 

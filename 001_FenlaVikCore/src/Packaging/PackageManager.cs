@@ -26,10 +26,10 @@ public class PackageManager
         if (inputPath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && File.Exists(inputPath))
         {
             var tempDir = Path.Combine(Path.GetTempPath(), "ll-extract-" + Guid.NewGuid());
-            ZipFile.ExtractToDirectory(inputPath, tempDir);
-            // Kept so CleanupTempDirectories can remove it; a run that ends early leaves the
-            // folder behind.
+            // Kept before extracting, so CleanupTempDirectories also removes a partly extracted
+            // folder; a run that ends early leaves the folder behind.
             _tempDirectories.Add(tempDir);
+            ZipFile.ExtractToDirectory(inputPath, tempDir);
             inputPath = tempDir;
         }
 
@@ -72,8 +72,9 @@ public class PackageManager
 
     public string CreateOutputZip(string outputDirectory)
     {
-        // For "out/run" this gives "out/run.zip", and any earlier zip there is replaced.
-        var zipPath = outputDirectory + ".zip";
+        // For "out/run" or "out/run/" this gives "out/run.zip", and any earlier zip there is
+        // replaced.
+        var zipPath = Path.TrimEndingDirectorySeparator(outputDirectory) + ".zip";
         if (File.Exists(zipPath))
             File.Delete(zipPath);
 
