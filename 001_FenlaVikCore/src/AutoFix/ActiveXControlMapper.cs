@@ -1,5 +1,4 @@
 using FenlaVik.Core.Models;
-using System.Runtime;
 using System.Text.RegularExpressions;
 
 namespace FenlaVik.Core.AutoFix;

@@ -45,7 +45,6 @@ public class ExcelProvider : IFileFormatProvider
     public ScanResult Scan(string filePath)
     {
         var result = new ScanResult { FilePath = filePath };
-        var ext = Path.GetExtension(filePath);
 
         try
         {
@@ -303,9 +302,9 @@ public class ExcelProvider : IFileFormatProvider
 
             var hssfWorkbook = OpenWorkbook(filePath);
 
-            using var spreadsheet = SpreadsheetDocument.Create(outputPath, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook);
+            using var spreadsheet = SpreadsheetDocument.Create(outputPath, SpreadsheetDocumentType.Workbook);
             var workbookPart = spreadsheet.AddWorkbookPart();
-            workbookPart.Workbook = new DocumentFormat.OpenXml.Spreadsheet.Workbook();
+            workbookPart.Workbook = new Workbook();
 
             var stylesPart = workbookPart.AddNewPart<WorkbookStylesPart>();
 
@@ -326,10 +325,10 @@ public class ExcelProvider : IFileFormatProvider
                 // If cols is present it must precede sheetData, so it is passed to the constructor
                 // first.
                 worksheetPart.Worksheet = cols != null
-                    ? new DocumentFormat.OpenXml.Spreadsheet.Worksheet(cols, sheetData)
-                    : new DocumentFormat.OpenXml.Spreadsheet.Worksheet(sheetData);
+                    ? new Worksheet(cols, sheetData)
+                    : new Worksheet(sheetData);
 
-                var sheet = new DocumentFormat.OpenXml.Spreadsheet.Sheet
+                var sheet = new Sheet
                 {
                     Id = workbookPart.GetIdOfPart(worksheetPart),
                     SheetId = (uint)(i + 1),
@@ -351,7 +350,7 @@ public class ExcelProvider : IFileFormatProvider
                     if (hssfRow == null) continue;
 
                     // HSSF rows are zero-based and OOXML RowIndex is one-based.
-                    var outputRow = new DocumentFormat.OpenXml.Spreadsheet.Row
+                    var outputRow = new Row
                     {
                         RowIndex = (uint)(row + 1)
                     };
@@ -370,7 +369,7 @@ public class ExcelProvider : IFileFormatProvider
                         var hssfCell = hssfRow.GetCell(col);
                         if (hssfCell == null) continue;
 
-                        var outputCell = new DocumentFormat.OpenXml.Spreadsheet.Cell
+                        var outputCell = new Cell
                         {
                             CellReference = GetCellReference(col, row)
                         };
@@ -396,24 +395,24 @@ public class ExcelProvider : IFileFormatProvider
                             case NPOI.SS.UserModel.CellType.String:
                                 // Strings are written inline with the String type rather than
                                 // through a shared string table.
-                                outputCell.DataType = DocumentFormat.OpenXml.Spreadsheet.CellValues.String;
+                                outputCell.DataType = CellValues.String;
                                 outputCell.CellValue = new DocumentFormat.OpenXml.Spreadsheet.CellValue(hssfCell.StringCellValue);
                                 break;
 
                             case NPOI.SS.UserModel.CellType.Boolean:
-                                outputCell.DataType = DocumentFormat.OpenXml.Spreadsheet.CellValues.Boolean;
+                                outputCell.DataType = CellValues.Boolean;
                                 outputCell.CellValue = new DocumentFormat.OpenXml.Spreadsheet.CellValue(hssfCell.BooleanCellValue ? "1" : "0");
                                 break;
 
                             // Formula cells carry only the formula text and no cached value, so
                             // the result appears once the workbook is recalculated.
                             case NPOI.SS.UserModel.CellType.Formula:
-                                outputCell.CellFormula = new DocumentFormat.OpenXml.Spreadsheet.CellFormula(hssfCell.CellFormula);
+                                outputCell.CellFormula = new CellFormula(hssfCell.CellFormula);
                                 break;
 
                             // Blank, error and other cell types are written as their text form.
                             default:
-                                outputCell.DataType = DocumentFormat.OpenXml.Spreadsheet.CellValues.String;
+                                outputCell.DataType = CellValues.String;
                                 outputCell.CellValue = new DocumentFormat.OpenXml.Spreadsheet.CellValue(hssfCell.ToString() ?? "");
                                 break;
                         }
@@ -486,7 +485,7 @@ public class ExcelProvider : IFileFormatProvider
         // Number format ids below 164 are reserved for built-in formats. Custom formats are
         // renumbered from 164 upward in the order styles are visited.
         const int baseNumFormatId = 164;
-        int CustomNumFormatId = baseNumFormatId;
+        int customNumFormatId = baseNumFormatId;
 
         for (int s = 0; s < hssfWorkbook.NumCellStyles; s++)
         {
@@ -503,7 +502,7 @@ public class ExcelProvider : IFileFormatProvider
                 if (hssfFont.IsBold) ooxmlFont.Append(new Bold());
                 if (hssfFont.IsItalic) ooxmlFont.Append(new Italic());
                 if (hssfFont.Underline != FontUnderlineType.None) ooxmlFont.Append(new Underline());
-                if (hssfFont.IsStrikeout) ooxmlFont.Append(new DocumentFormat.OpenXml.Spreadsheet.Strike());
+                if (hssfFont.IsStrikeout) ooxmlFont.Append(new Strike());
                 if (hssfFont.FontHeightInPoints != 0 && hssfFont.FontHeightInPoints != 11)
                     ooxmlFont.Append(new FontSize { Val = hssfFont.FontHeightInPoints });
                 if (!string.IsNullOrEmpty(hssfFont.FontName))
@@ -514,7 +513,7 @@ public class ExcelProvider : IFileFormatProvider
                 {
                     var colorHex = GetHssfColorHex(hssfWorkbook, hssfFont.Color);
                     if (colorHex != null)
-                        ooxmlFont.Append(new DocumentFormat.OpenXml.Spreadsheet.Color { Rgb = colorHex });
+                        ooxmlFont.Append(new Color { Rgb = colorHex });
                 }
 
                 // The font's OOXML index is recorded before appending, so it equals its position
@@ -595,7 +594,7 @@ public class ExcelProvider : IFileFormatProvider
                 // Every style with a custom format gets a new id, even if an earlier style used
                 // the same format code. Two styles sharing one code therefore produce two numFmt
                 // entries.
-                numFmtId = (uint)CustomNumFormatId++;
+                numFmtId = (uint)customNumFormatId++;
                 numFormats.Append(new NumberingFormat
                 {
                     NumberFormatId = numFmtId,
@@ -650,7 +649,7 @@ public class ExcelProvider : IFileFormatProvider
 
             // The mapping key is the HSSF style index s. Cell format 0 is the default, so the
             // first HSSF style maps to 1, the next to 2, and so on, skipping null styles.
-            mapping[s] = (int)cellFormats.Count();
+            mapping[s] = cellFormats.Count();
             cellFormats.Append(cellFormat);
         }
 
@@ -745,10 +744,10 @@ public class ExcelProvider : IFileFormatProvider
     /// <summary>
     /// Converts NPOI column widths to OOXML Columns element.
     /// </summary>
-    private static DocumentFormat.OpenXml.Spreadsheet.Columns? TransferColumnWidths(ISheet hssfSheet)
+    private static Columns? TransferColumnWidths(ISheet hssfSheet)
     {
         bool hasCustomWidths = false;
-        var columns = new DocumentFormat.OpenXml.Spreadsheet.Columns();
+        var columns = new Columns();
 
         // Only the first 256 columns are checked, which covers the full .xls column range.
         for (int col = 0; col <= 255; col++)
@@ -760,7 +759,7 @@ public class ExcelProvider : IFileFormatProvider
             if (width != (hssfSheet.DefaultColumnWidth * 256) && width != 2048)
             {
                 double charWidth = width / 256.0;
-                columns.Append(new DocumentFormat.OpenXml.Spreadsheet.Column
+                columns.Append(new Column
                 {
                     Min = (uint)(col + 1),
                     Max = (uint)(col + 1),
@@ -892,7 +891,7 @@ public class ExcelProvider : IFileFormatProvider
     {
         try
         {
-            var comments = new List<(string ref_, string author, string text)>();
+            var comments = new List<(string cellRef, string author, string text)>();
 
             for (int row = hssfSheet.FirstRowNum; row <= hssfSheet.LastRowNum; row++)
             {
@@ -933,8 +932,8 @@ public class ExcelProvider : IFileFormatProvider
                     AuthorId = (uint)authorNames.IndexOf(author)
                 };
                 comment.Append(new CommentText(
-                    new DocumentFormat.OpenXml.Spreadsheet.Run(
-                        new DocumentFormat.OpenXml.Spreadsheet.Text(text))
+                    new Run(
+                        new Text(text))
                 ));
                 commentsList.Append(comment);
             }
@@ -1059,9 +1058,9 @@ public class ExcelProvider : IFileFormatProvider
         // In OOXML, frozen rows are given by the vertical split offset, and frozen columns by the
         // horizontal one. The axes are deliberately swapped here.
         if (rowSplit > 0)
-            pane.VerticalSplit = (double)rowSplit;
+            pane.VerticalSplit = rowSplit;
         if (colSplit > 0)
-            pane.HorizontalSplit = (double)colSplit;
+            pane.HorizontalSplit = colSplit;
 
         // Converts the split counts into the first cell outside the frozen area. With 2 frozen
         // rows and 1 frozen column, colSplit 1 and rowSplit 2 give "B3".
