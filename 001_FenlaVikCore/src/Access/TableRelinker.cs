@@ -170,10 +170,8 @@ public class TableRelinker
     {
         for (int i = 0; i < needle.Length; i++)
         {
-            var h = haystack[offset + i];
             // The comparison is byte-wise and ignores case, matching the Contains check above.
-            var n = (char)needle[i];
-            if (char.ToLowerInvariant((char)h) != char.ToLowerInvariant(n))
+            if (char.ToLowerInvariant((char)haystack[offset + i]) != char.ToLowerInvariant((char)needle[i]))
                 return false;
         }
         return true;
