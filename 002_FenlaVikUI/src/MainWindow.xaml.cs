@@ -22,7 +22,7 @@ public partial class MainWindow : Window
         DataContext = _viewModel;
         // Fires with counts from the view model; only a count of exactly one picks the
         // first-migration wording.
-        _viewModel.OnReviewPrompt += async (completedCount, totalCredits) =>
+        _viewModel.OnReviewPrompt += async (completedCount, remainingCredits) =>
         {
             var msg = completedCount == 1
                 ? "You just completed your first migration! How's it going so far?"

@@ -98,7 +98,7 @@ namespace FenlaVik.UI.ViewModels
                 var access = new AccessProvider { Mode = mode, Passwords = Passwords };
 
                 var orchestrator = new MigrationOrchestrator(
-                    new FenlaVik.Core.Providers.IFileFormatProvider[] { excel, access },
+                    new IFileFormatProvider[] { excel, access },
                     Contact, licenseProvider);
 
                 orchestrator.OnProgress += msg =>
@@ -122,11 +122,11 @@ namespace FenlaVik.UI.ViewModels
 
                 // Relays the orchestrator's counts to the view's own OnReviewPrompt handlers on
                 // the UI thread.
-                orchestrator.OnReviewPrompt += (completed, total) =>
+                orchestrator.OnReviewPrompt += (completed, remaining) =>
                 {
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        OnReviewPrompt?.Invoke(completed, total);
+                        OnReviewPrompt?.Invoke(completed, remaining);
                     });
                 };
 
