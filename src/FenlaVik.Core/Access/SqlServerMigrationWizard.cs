@@ -1,4 +1,5 @@
 using System.Text;
+using FenlaVik.Core.Models;
 
 namespace FenlaVik.Core.Access;
 
@@ -37,18 +38,18 @@ public class SqlServerMigrationWizard
     /// <summary>
     /// Assesses an Access database's readiness for migration to SQL Server.
     /// </summary>
-    public List<Models.CompatibilityIssue> AssessMigrationReadiness(string filePath)
+    public List<CompatibilityIssue> AssessMigrationReadiness(string filePath)
     {
-        var issues = new List<Models.CompatibilityIssue>();
+        var issues = new List<CompatibilityIssue>();
         var fileInfo = new FileInfo(filePath);
         // Size in binary megabytes, e.g. 1,048,576,000 bytes gives 1000.0 MB.
         var sizeMb = fileInfo.Length / (1024.0 * 1024.0);
 
         // Always emitted first, so the result is never empty even when no other rule fires.
-        issues.Add(new Models.CompatibilityIssue
+        issues.Add(new CompatibilityIssue
         {
             Description = $"Database size: {sizeMb:F1} MB",
-            Severity = sizeMb > 500 ? Models.IssueSeverity.Warning : Models.IssueSeverity.Info,
+            Severity = sizeMb > 500 ? IssueSeverity.Warning : IssueSeverity.Info,
             Component = "SQL Server Migration",
             Suggestion = sizeMb > 500 ? "Large database — consider phased migration. Migrate tables first, then views/queries." : "Database size is manageable for direct migration.",
             AutoFixable = false
@@ -58,10 +59,10 @@ public class SqlServerMigrationWizard
         // at Critical.
         if (sizeMb > 2048) // 2GB — real Access limit
         {
-            issues.Add(new Models.CompatibilityIssue
+            issues.Add(new CompatibilityIssue
             {
                 Description = "Database exceeds 2 GB — approaching Access limit",
-                Severity = Models.IssueSeverity.Critical,
+                Severity = IssueSeverity.Critical,
                 Component = "SQL Server Migration",
                 Suggestion = "Strongly recommended to migrate to SQL Server. Access has a 2 GB file size limit.",
                 AutoFixable = false
